@@ -269,10 +269,14 @@ namespace UC.Common.Extensibility.WebServer
             }
 
             var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
             using var socket = WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
-            _clients[request.ContextId] = (route.Key, socket);
+            lock (socket)
+            {
+                _clients[request.ContextId] = (route.Key, socket);
+                stream.Write(Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
+            }
+
             try
             {
                 var buffer = new byte[4096];

@@ -38,14 +38,9 @@ namespace UC.Common.Addin
 {
     public abstract class AddinBase
     {
-        protected AddinBase(string name, string description)
-        {
-            Name = name;
-            Description = description;
-        }
+        protected AddinBase(string name, string description) => Name = name;
 
         public string Name { get; }
-        public string Description { get; }
 
         public abstract Task Load(string cfg);
         public abstract Task Unload();

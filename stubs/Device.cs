@@ -34,9 +34,10 @@ namespace UC.Common.Device
 
     public abstract class DeviceBase
     {
-        protected DeviceBase(DeviceType type) => Type = type;
+        protected DeviceBase(DeviceType type)
+        {
+        }
 
-        public DeviceType Type { get; }
         public string Id { get; private set; }
         public virtual bool IsVirtual => false;
 

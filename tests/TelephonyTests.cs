@@ -10,7 +10,7 @@ using Xunit;
 
 public class TelephonyTests
 {
-    private static CallHub Hub(Harness api) => ((TelephonyFeature)api.Host.Devices.Single().GetFeature(FeatureType.Telephony)).CallHub;
+    private static TelephonyFeature Telephony(Harness api) => (TelephonyFeature)api.Host.Devices.Single().GetFeature(FeatureType.Telephony);
 
     [Fact]
     public async Task Call_reported_from_outside_is_put_on_the_device_pushed_and_removed()
@@ -19,13 +19,13 @@ public class TelephonyTests
         using var socket = await api.Connect();
 
         Assert.Equal(HttpStatusCode.NoContent, (await api.Send("POST", "api/Call/42", "state=Ringing&callerTel=100&callerName=Ann")).Status);
-        var call = Hub(api).Calls.Single();
+        var call = Telephony(api).CallHub.Calls.Single();
         Assert.Equal(("42", CallState.Ringing, "Ann"), (call.HostId, call.State, call.Caller.Name));
         var pushed = JObject.Parse(await Harness.Receive(socket));
         Assert.Equal(("CallChanged", "42"), ((string)pushed["EventType"], (string)pushed["Data"]["HostId"]));
 
         Assert.Equal(HttpStatusCode.NoContent, (await api.Send("DELETE", "api/Call/42")).Status);
-        Assert.Empty(Hub(api).Calls);
+        Assert.Empty(Telephony(api).CallHub.Calls);
     }
 
     [Fact]
@@ -34,7 +34,7 @@ public class TelephonyTests
         using var api = await Harness.Start(ControlledFeature.SupportsHttpGateway);
         Assert.Equal((HttpStatusCode.InternalServerError, "Missing required parameter: state"), await api.Send("POST", "api/Call/1", "callerTel=100"));
         Assert.Equal(HttpStatusCode.InternalServerError, (await api.Send("POST", "api/Call/1", "state=Bogus")).Status);
-        Assert.Empty(Hub(api).Calls);
+        Assert.Empty(Telephony(api).CallHub.Calls);
     }
 
     [Fact]
@@ -119,7 +119,7 @@ public class TelephonyTests
     public async Task Device_telephony_is_passed_on_to_the_host()
     {
         using var api = await Harness.Start();
-        var telephony = (TelephonyFeature)api.Host.Devices.Single().GetFeature(FeatureType.Telephony);
+        var telephony = Telephony(api);
 
         await telephony.MakeCallAsync(new PreparedNumber("555"), null);
         var call = new Call(api.Host.Calls.Values.Single(c => c.Called.Tel == "555").HostId);

@@ -39,6 +39,7 @@ public class ApplicationTests
 
         Assert.Equal((HttpStatusCode.Unauthorized, "ApplicationId header is missing/invalid"), await api.Send("GET", "api/Version", null, ("ApplicationId", "x")));
         Assert.Equal((HttpStatusCode.Unauthorized, "Call Register first!"), await api.Send("GET", "api/Version", null, ("ApplicationId", id.ToString())));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send("POST", "api/Call/42Register", "state=Ringing")).Status);
         await Assert.ThrowsAsync<WebSocketException>(() => api.Connect("api/v1/events/" + id));
 
         Console.SetIn(new StringReader("y\n"));
@@ -67,6 +68,7 @@ public class ApplicationTests
         string token = (string)login["token"];
 
         Assert.Equal((HttpStatusCode.Unauthorized, "Token header is missing"), await api.Send("GET", "api/Version"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Send("POST", "api/Call/42Login", "state=Ringing")).Status);
         Assert.Equal((HttpStatusCode.Unauthorized, "Token is invalid"), await api.Send("GET", "api/Version", null, ("Token", "wrong")));
         Assert.Equal(HttpStatusCode.OK, (await api.Send("GET", "api/Version", null, ("Token", token))).Status);
 

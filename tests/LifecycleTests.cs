@@ -66,6 +66,7 @@ public class LifecycleTests
         using var api = await Harness.Start();
         Assert.Equal((HttpStatusCode.Forbidden, "Not licensed"), await api.Send("POST", "api/MakeCall", "destination=123"));
         Assert.Empty(api.Host.Calls);
+        Assert.Equal((HttpStatusCode.Forbidden, "Not licensed"), await api.Send("DELETE", "api/Call/42Unload"));
 
         UC.Common.Branding.Branding.Addin.ApiWhitelist.Value = new[] { "Trusted" };
         Assert.Equal(HttpStatusCode.OK, (await api.Send("GET", "api/Version", null, ("ApplicationId", "trusted"))).Status);

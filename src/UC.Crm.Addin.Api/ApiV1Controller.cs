@@ -42,7 +42,7 @@ namespace Addin.Api
 			// we can be called to unload ourselves, hence the whitelist check:
 			string appid = request.Headers.GetValueOrDefault("ApplicationId");
 			bool isWhiteListed = Branding.Addin.ApiWhitelist.Value.Contains(appid, StringComparer.OrdinalIgnoreCase);
-			bool unloading = request.Path.EndsWith("Unload", StringComparison.OrdinalIgnoreCase);
+			bool unloading = request.Path.Equals("/" + BaseRoute + "/Unload", StringComparison.OrdinalIgnoreCase);
 
 
 			if (!_addinHost.CheckFeature(ControlledFeature.SupportsHttpGateway) && !isWhiteListed && !unloading)
@@ -52,7 +52,7 @@ namespace Addin.Api
 
 			if (Branding.Addin.ApiRequireApplicationId.Value && !unloading)
 			{
-				if (request.Path.EndsWith("Register", StringComparison.OrdinalIgnoreCase))
+				if (request.Path.Equals("/" + BaseRoute + "/Register", StringComparison.OrdinalIgnoreCase))
 				{
 					return Task.FromResult((PreparedHttpResponse) null);
 				}
@@ -79,7 +79,7 @@ namespace Addin.Api
 
 			if (Branding.Addin.ApiRequireLoginBoolean.Value && !unloading)
 			{
-				if (request.Path.EndsWith("Login", StringComparison.OrdinalIgnoreCase))
+				if (request.Path.Equals("/" + BaseRoute + "/Login", StringComparison.OrdinalIgnoreCase))
 				{
 					return Task.FromResult((PreparedHttpResponse) null);
 				}

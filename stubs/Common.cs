@@ -21,8 +21,8 @@ namespace UC.Common
 
     public enum CallAction
     {
-        Answer, Drop, DropCall = Drop, Hold, Unhold, UnHold = Unhold, Deflect, TransferBlind, TransferVM, TransferConsult,
-        TransferCancel, TransferComplete, ConferenceStart, Conference, ConferenceJoin = Conference, SendDTMF, RecordingResume, RecordingSuspend
+        Answer, Drop, Hold, Unhold, Deflect, TransferBlind, TransferVM, TransferConsult,
+        TransferCancel, TransferComplete, ConferenceStart, Conference, SendDTMF, RecordingResume, RecordingSuspend
     }
 
     public enum HookState { OnHook, OffHook }

@@ -481,7 +481,7 @@ namespace Addin.Api
 		[WebApiRoute("Hangup", "POST")]
 		public Task<PreparedHttpResponse> Hangup(PreparedHttpRequest rq)
 		{
-			return ExecuteCallAction(CallAction.DropCall, rq);
+			return ExecuteCallAction(CallAction.Drop, rq);
 		}
 
 		[WebApiRoute("RecordResume", "POST")]
@@ -505,7 +505,7 @@ namespace Addin.Api
 		[WebApiRoute("Unhold", "POST")]
 		public Task<PreparedHttpResponse> Unhold(PreparedHttpRequest rq)
 		{
-			return ExecuteCallAction(CallAction.UnHold, rq);
+			return ExecuteCallAction(CallAction.Unhold, rq);
 		}
 
 		[WebApiRoute("Deflect", "POST")]
@@ -553,7 +553,7 @@ namespace Addin.Api
 		[WebApiRoute("ConferenceComplete", "POST")]
 		public Task<PreparedHttpResponse> ConferenceComplete(PreparedHttpRequest rq)
 		{
-			return ExecuteCallAction(CallAction.ConferenceJoin, rq);
+			return ExecuteCallAction(CallAction.Conference, rq);
 		}
 
 		private async Task<PreparedHttpResponse> ExecuteCallAction(CallAction action, PreparedHttpRequest rq)

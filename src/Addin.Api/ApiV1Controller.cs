@@ -207,9 +207,9 @@ namespace Addin.Api
 			var data = rq.GetBodyAsFormData();
 
 			var window = data["window"].ThrowIfNull(() => new MandatoryParameterMissingException("window"));
-			var ucWindow = data["title"];
+			var title = data["title"];
 
-			await _addinHost.ShowView(window, ucWindow);
+			await _addinHost.ShowView(window, title);
 
 			return PreparedHttpResponse.Empty(System.Net.HttpStatusCode.NoContent);
 		}

@@ -14,9 +14,9 @@ namespace Addin.Api
     {
         private readonly IAddinHost _addinHost;
 
-        public ApiV1WebSocket(IAddinHost api)
+        public ApiV1WebSocket(IAddinHost addinHost)
         {
-            _addinHost = api;
+            _addinHost = addinHost;
             _addinHost.Event += OnApiEvent;
         }
 

@@ -57,9 +57,7 @@ namespace Addin.Api
 					return Task.FromResult((PreparedHttpResponse) null);
 				}
 
-				bool ok = Guid.TryParse(appid, out var idOfApp);
-
-				if (!ok)
+				if (!Guid.TryParse(appid, out var idOfApp))
 				{
 					throw new HttpResponseException(System.Net.HttpStatusCode.Unauthorized, "ApplicationId header is missing/invalid");
 				}
@@ -241,7 +239,7 @@ namespace Addin.Api
 
 			string recordId = data["recordId"].ThrowIfNull(() => new MandatoryParameterMissingException("recordId"));
 
-			var fields = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<FieldWellKnownName, object>>();
+			var fields = new List<KeyValuePair<FieldWellKnownName, object>>();
 
 			foreach (string key in data.AllKeys.Where(w => !w.Equals("recordId", StringComparison.OrdinalIgnoreCase)))
 			{
@@ -252,7 +250,7 @@ namespace Addin.Api
 
 				foreach (string value in data.GetValues(key))
 				{
-					fields.Add(new System.Collections.Generic.KeyValuePair<FieldWellKnownName, object>(name, value));
+					fields.Add(new KeyValuePair<FieldWellKnownName, object>(name, value));
 				}
 			}
 
